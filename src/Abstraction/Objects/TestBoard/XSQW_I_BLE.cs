@@ -57,7 +57,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 
 		public override string BoardType { get; set; }
 
-		public string BoardVersion { get; private set; }
+		public string BoardVersion { get { return Version; } private set { Version = value; } }
 
 		public override bool Connected
 		{
