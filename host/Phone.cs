@@ -229,7 +229,8 @@ namespace MobileThinClient.Host
                 case VisualElement hidden when !hidden.IsVisible:
                     return Enumerable.Empty<string>();
                 case ListView list:
-                    return Cells(list).Select((cell, i) => $"{i + 1}: " + string.Join(" | ", Describe(cell.View)));
+                    return Cells(list).Select((cell, i) => $"{i + 1}: " + string.Join(" | ", Describe(cell.View)))
+                        .Append(list.IsRefreshing ? "(refreshing)" : null);
                 case Label label when label.FormattedText != null:
                     return new[] { string.Concat(label.FormattedText.Spans.Select(s => s.GestureRecognizers.Count > 0 ? $"<{s.Text}>" : s.Text)) };
                 case Label label:

@@ -19,11 +19,10 @@ namespace MobileThinClient.Tests
         private readonly StringWriter output = new StringWriter();
         private Phone phone;
 
-        private string Start(params string[] boards)
+        private void Start(params string[] boards)
         {
             phone = new Phone(output);
             phone.Start(boards);
-            return Do("wait 300");
         }
 
         /// <summary>What the phone printed from start on; it prints from other threads too.</summary>
@@ -46,15 +45,21 @@ namespace MobileThinClient.Tests
             return Printed(start);
         }
 
+        /// <summary>Lets background work go on until done, for 5 s at most.</summary>
+        private void WaitUntil(Func<bool> done)
+        {
+            for (int waited = 0; waited < 5000 && !done(); waited += 50)
+            {
+                phone.Pump(50);
+            }
+        }
+
         /// <summary>Connects row's device through the sheet and waits until the phone printed what is expected.</summary>
         private string Connect(int row, string expected = "page: Browser")
         {
             int start = Printed().Length;
             Do($"device {row}", "answer Connect", "answer OK");
-            for (int waited = 0; waited < 5000 && !Printed(start).Contains(expected); waited += 50)
-            {
-                phone.Pump(50);
-            }
+            WaitUntil(() => Printed(start).Contains(expected));
             return Printed(start);
         }
 
@@ -96,7 +101,7 @@ namespace MobileThinClient.Tests
             Start(KitA, KitB);
             Assert.Equal(2, Bluetooth.GetDevices().Count);
             Assert.Contains("dialog: Connect to device 'Kit A'? [OK] [Cancel]", Do("device 1", "answer Connect"));
-            Do("answer Cancel", "wait 300");
+            Do("answer Cancel");
             Assert.False(Bluetooth.GetDevices()[0].IsConnected);
 
             string connected = Connect(1);
@@ -108,15 +113,31 @@ namespace MobileThinClient.Tests
             Assert.Equal(("XSQW-I-BLE", "1.2.3"), (board.BoardType, board.Version));
             Assert.Same(board, Bluetooth.GetBoardsByGuid()[board.DeviceID]);
 
-            // Only one board connects through a row's switch.
-            Do("menu 1", "wait 300");
+            // Back on the list, a scan lists the connected board once; only one board connects
+            // through a row's switch.
+            Do("menu 1");
+            WaitUntil(() => !Bluetooth.IsRefreshing);
+            Assert.Equal(2, Bluetooth.GetDevices().Count);
             Assert.DoesNotContain("dialog", Do("switch 2"));
 
             Assert.Contains("dialog: Kit A [Disconnect] [Cancel]", Do("device 1"));
-            Do("answer Disconnect");
+            Do("answer Cancel");
+            Assert.True(Bluetooth.IsRefreshing);
+            Do("switch 1");
             Assert.Empty(Bluetooth.GetBoardsBySerialNumber());
             Assert.Empty(Bluetooth.GetBoardsByGuid());
             Assert.Contains("1: Kit A | Connect | off", Do("screen"));
+            Assert.Contains("dialog: Kit B [Connect] [Cancel]", Do("switch 2"));
+        }
+
+        [Fact]
+        public void ScanShowsTheListRefreshingUntilTheScanEnds()
+        {
+            Start(KitA);
+            Assert.Contains("(refreshing)", Do("scan", "screen"));
+            WaitUntil(() => !Bluetooth.IsRefreshing);
+            Assert.DoesNotContain("(refreshing)", Do("screen"));
+            Assert.Single(Bluetooth.GetDevices());
         }
 
         [Theory]
@@ -136,7 +157,7 @@ namespace MobileThinClient.Tests
         {
             Start(KitA, KitB);
             Connect(1);
-            Do("menu 1", "wait 300");
+            Do("menu 1");
             Connect(2);
         }
 
