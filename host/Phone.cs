@@ -144,7 +144,7 @@ namespace MobileThinClient.Host
             }
         }
 
-        public void Print(string line)
+        private void Print(string line)
         {
             lock (output)
             {

@@ -1,7 +1,6 @@
 // The platform head's setup: the app's own wiring, as an Android or iOS head's Setup does it.
 using Acr.UserDialogs;
 using Microsoft.Extensions.Logging;
-using MobileThinClient;
 using MvvmCross.Forms.Core;
 using MvvmCross.IoC;
 

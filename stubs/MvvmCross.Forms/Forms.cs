@@ -25,8 +25,6 @@ namespace MvvmCross.Forms.Core
         where TApplication : MvxApplication, new()
         where TFormsApplication : MvxFormsApplication, new()
     {
-        public TFormsApplication FormsApplication { get; private set; }
-
         protected abstract ILoggerFactory CreateLogFactory();
 
         protected virtual void InitializeFirstChance(MvxIoCContainer iocProvider)
@@ -45,7 +43,7 @@ namespace MvvmCross.Forms.Core
 
             var application = new TApplication();
             application.Initialize();
-            FormsApplication = new TFormsApplication();
+            new TFormsApplication(); // becomes Application.Current
             navigation.Navigate(application.AppStart);
         }
     }
