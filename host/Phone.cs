@@ -48,6 +48,7 @@ namespace MobileThinClient.Host
         public void Start(params string[] boards)
         {
             var radio = (SimulatedRadio)CrossBluetoothLE.Current;
+            // The radio first ends a scan that an app started before in this process began.
             SpinWait.SpinUntil(() => !radio.IsScanning);
             radio.Boards.Clear();
             foreach (string[] fields in boards.Select(b => b.Split(':')))
