@@ -180,7 +180,7 @@ namespace MobileThinClient.Tests
             Assert.Contains("page <- this.window.external.TestBoardManager.Board.SerialNumber = '1001';\n"
                 + "page <- this.window.external.TestBoardManager.Board.Version = '1.2.3';\n"
                 + "page <- this.window.external.TestBoardManager.Board.BoardType = 'XSQW-I-BLE';\n"
-                + "page <- this.window.external.TestBoardManager.Board.Connected = 'True';\n", Do("page SelectBoard 1001"));
+                + "page <- this.window.external.TestBoardManager.Board.Connected = true;\n", Do("page SelectBoard 1001"));
             Assert.Contains("page <- SelectBoardComplete(\"1001\",\"XSQW-I-BLE\",null);", Printed());
         }
 
@@ -188,8 +188,9 @@ namespace MobileThinClient.Tests
         public void PacketWriteGetsTheBoardsReplyOrTimesOut()
         {
             StartWithBrowser();
-            Do("page GetAvailableDevices", "page SelectBoard 1002");
             const string request = "page XSQW_I_BLE_PacketWrite C007000302010181EC00 1000";
+            Assert.Contains("page <- XSQW_I_BLE_packetWriteComplete(null,\"No board has been selected\");", Do(request));
+            Do("page GetAvailableDevices", "page SelectBoard 1002");
             string first = Do(request), second = Do(request);
             Assert.Matches("XSQW_I_BLE_packetWriteComplete\\(\"C00B..0700585351572D49000000\",null\\);", first);
             Assert.NotEqual(first, second);

@@ -87,7 +87,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 			this.Browser.EvaluateJavascript("this.window.external.TestBoardManager.Board.SerialNumber = '" + EscapeJavascriptString(board.SerialNumber) + "';");
 			this.Browser.EvaluateJavascript("this.window.external.TestBoardManager.Board.Version = '" + EscapeJavascriptString(board.Version) + "';");
 			this.Browser.EvaluateJavascript("this.window.external.TestBoardManager.Board.BoardType = '" + EscapeJavascriptString(board.BoardType) + "';");
-			this.Browser.EvaluateJavascript(string.Format("this.window.external.TestBoardManager.Board.Connected = '{0}';", board.Connected));
+			this.Browser.EvaluateJavascript(string.Format("this.window.external.TestBoardManager.Board.Connected = {0};", board.Connected ? "true" : "false"));
 
 			InvokeScript("SelectBoardComplete", board.SerialNumber, board.BoardType, null);
 		}
@@ -141,8 +141,8 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 
 		/// <summary>
 		/// The timeout arrives as text and is converted on the main thread, so a bad number fails
-		/// there and not in the catch below. The write runs only when the selected board's type
-		/// matches the BLE board name.
+		/// there and not in the catch below. With no board selected the page gets an error reply;
+		/// otherwise the write runs only when the selected board's type matches the BLE board name.
 		/// </summary>
 		public void XSQW_I_BLE_PacketWrite(string hex, string timeoutMS)
 		{
@@ -156,7 +156,11 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 			{
 				MainThread.BeginInvokeOnMainThread(() =>
 				{
-					if (Board.BoardType == BLE_BOARD_NAME)
+					if (Board == null)
+					{
+						handleFailure("No board has been selected");
+					}
+					else if (Board.BoardType == BLE_BOARD_NAME)
 					{
 						int timeout = Convert.ToInt32(timeoutMS);
 						((Board as XSQW_I_BLE)).WriteValueAsync(hex.GetBytes(), timeout, handleFailure, (byte[] responseData) =>
