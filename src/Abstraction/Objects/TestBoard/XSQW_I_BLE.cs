@@ -77,9 +77,9 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 			// Initialized, and the callback only runs, once all three info queries succeed.
 			if (CheckHandles().Result)
 			{
-				ReadBoardInfo((bool results) =>
+				ReadBoardInfo((bool success) =>
 				{
-					if (results)
+					if (success)
 					{
 						Initialized = true;
 						this.log.LogDebug("Board initialized: s/n={0}, type={1}, version={2}", this.SerialNumber, this.BoardType, this.BoardVersion);
@@ -105,9 +105,9 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 				scCharReadHandle = await Service.GetCharacteristicAsync(SC_CHAR_READ_GUID);
 				scCharWriteHandle = await Service.GetCharacteristicAsync(SC_CHAR_WRITE_GUID);
 			}
-			catch (Exception Exception)
+			catch (Exception ex)
 			{
-				this.log.LogError(Exception.Message);
+				this.log.LogError(ex.Message);
 			}
 			return Service != null && scCharReadHandle != null && scCharWriteHandle != null;
 		}
@@ -203,10 +203,10 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 					handleFailure("BLE communication timed out");
 				}
 			}
-			catch (Exception Exception)
+			catch (Exception ex)
 			{
-				this.log.LogError("Could not write data" + Exception.Message);
-				handleFailure("Could not write data" + Exception.Message);
+				this.log.LogError("Could not write data" + ex.Message);
+				handleFailure("Could not write data" + ex.Message);
 			}
 		}
 
@@ -232,9 +232,9 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 					result = this.LastPacketReceived;
 				}
 			}
-			catch (Exception Exception)
+			catch (Exception ex)
 			{
-				this.log.LogError("Error " + Exception.Message);
+				this.log.LogError("Error " + ex.Message);
 			}
 			return result;
 		}

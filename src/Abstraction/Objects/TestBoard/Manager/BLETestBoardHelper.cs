@@ -34,10 +34,10 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard.Manager
 				this.log.LogDebug("BLETestBoardHelper::GetAvailableDevices: {0} found", results.ToList().Count);
 				onSuccess(results);
 			}
-			catch (Exception Exception)
+			catch (Exception ex)
 			{
-				this.log.LogDebug("BLETestBoardHelper::GetAvailableDevices error: {0}", Exception.Message);
-				onFailure(Exception);
+				this.log.LogDebug("BLETestBoardHelper::GetAvailableDevices error: {0}", ex.Message);
+				onFailure(ex);
 			}
 		}
 
@@ -54,9 +54,9 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard.Manager
 				// manager and the controller share its state.
 				onSuccess(this.bluetooth.GetBoardsBySerialNumber()[serialNumber]);
 			}
-			catch (Exception Exception)
+			catch (Exception ex)
 			{
-				onFailure(Exception);
+				onFailure(ex);
 			}
 		}
 	}
