@@ -57,8 +57,6 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 
 		public override string BoardType { get; set; }
 
-		public string BoardVersion { get { return Version; } private set { Version = value; } }
-
 		public override bool Connected
 		{
 			get { return this.Device.IsConnected; }
@@ -82,7 +80,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 					if (success)
 					{
 						Initialized = true;
-						this.log.LogDebug("Board initialized: s/n={0}, type={1}, version={2}", this.SerialNumber, this.BoardType, this.BoardVersion);
+						this.log.LogDebug("Board initialized: s/n={0}, type={1}, version={2}", this.SerialNumber, this.BoardType, this.Version);
 
 						if (initializedCallback != null)
 						{
@@ -252,17 +250,17 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 
 			this.SerialNumber = ParseStringResponse(serialResponse);
 
-			this.BoardVersion = ParseStringResponse(versionResponse);
+			this.Version = ParseStringResponse(versionResponse);
 
 			// Different boards display major/minor/subminor version numbers differently, so format to match the board type
 			if (!string.IsNullOrEmpty(this.BoardType))
 			{
 				// Spreads each version character apart with dots, e.g. "123" becomes "1.2.3".
-				this.BoardVersion = string.Join(".", this.BoardVersion.ToCharArray());
+				this.Version = string.Join(".", this.Version.ToCharArray());
 			}
 
 			// Notify using the provided callback that we've read all of the necessary board information
-			bool success = !string.IsNullOrEmpty(this.BoardType) && !string.IsNullOrEmpty(this.SerialNumber) && !string.IsNullOrEmpty(this.BoardVersion);
+			bool success = !string.IsNullOrEmpty(this.BoardType) && !string.IsNullOrEmpty(this.SerialNumber) && !string.IsNullOrEmpty(this.Version);
 
 			// Call applicable success callback
 			callback(success);

@@ -28,7 +28,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard.Manager
 			{
 				IEnumerable<TestBoardInfo> results = this.bluetooth.GetBoardsBySerialNumber()
 					.Values.Where(b => b.Initialized)
-					.Select(b => new TestBoardInfo {BoardType=b.BoardType, Version=b.BoardVersion, SerialNumber=b.SerialNumber})
+					.Select(b => new TestBoardInfo {BoardType=b.BoardType, Version=b.Version, SerialNumber=b.SerialNumber})
 					.ToList();
 
 				this.log.LogDebug("BLETestBoardHelper::GetAvailableDevices: {0} found", results.ToList().Count);
