@@ -45,7 +45,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 			// Only public instance methods declared on this class can be reached from the page;
 			// inherited members and property accessors (special names) are refused. Adding a
 			// public method here exposes it to the page.
-			Browser.RegisterAction(new Action<string, object[]>((string method, object[] args) =>
+			Browser.RegisterAction((string method, object[] args) =>
 			{
 				var methodInfo = typeof(TestBoardManager).GetMethod(method, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
 				if (methodInfo == null || methodInfo.IsSpecialName)
@@ -57,7 +57,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 				// Arguments come from the page as-is, so their count and types must match the
 				// target method's parameters or Invoke throws.
 				methodInfo.Invoke(this, args);
-			}));
+			});
 		}
 
 		public void GetAvailableDevices()
@@ -163,7 +163,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard
 					else if (Board.BoardType == BLE_BOARD_NAME)
 					{
 						int timeout = Convert.ToInt32(timeoutMS);
-						((Board as XSQW_I_BLE)).WriteValueAsync(hex.GetBytes(), timeout, handleFailure, (byte[] responseData) =>
+						(Board as XSQW_I_BLE).WriteValueAsync(hex.GetBytes(), timeout, handleFailure, (byte[] responseData) =>
 						{
 							InvokeScript("XSQW_I_BLE_packetWriteComplete", responseData.ToHexString(), null);
 						});

@@ -31,7 +31,7 @@ namespace MobileThinClient.Abstraction.Objects.TestBoard.Manager
 					.Select(b => new TestBoardInfo {BoardType=b.BoardType, Version=b.Version, SerialNumber=b.SerialNumber})
 					.ToList();
 
-				this.log.LogDebug("BLETestBoardHelper::GetAvailableDevices: {0} found", results.ToList().Count);
+				this.log.LogDebug("BLETestBoardHelper::GetAvailableDevices: {0} found", results.Count());
 				onSuccess(results);
 			}
 			catch (Exception ex)
