@@ -20,10 +20,10 @@ namespace MobileThinClient.Pages
 
         private void Switch_Toggled(object sender, ToggledEventArgs e)
         {
-            var switch1 = sender as Switch;
+            var deviceSwitch = sender as Switch;
             // Climbs Switch, StackLayout, FlexLayout and Grid to reach the ViewCell; changing the
             // template's nesting breaks this.
-            var cell = switch1.Parent.Parent.Parent.Parent as ViewCell;
+            var cell = deviceSwitch.Parent.Parent.Parent.Parent as ViewCell;
 
             BluetoothViewModel context = (BluetoothViewModel)DataContext;
             DeviceListItemModel item = cell.BindingContext as DeviceListItemModel;
@@ -33,7 +33,7 @@ namespace MobileThinClient.Pages
             {
                 // Binding-driven toggles leave IsToggled equal to IsConnected, so neither branch
                 // runs for them.
-                if (switch1.IsToggled == true && item.IsConnected == false)
+                if (deviceSwitch.IsToggled == true && item.IsConnected == false)
                 {
                     // Only one device may be connected, so this toggle is ignored while another is
                     // connected.
@@ -42,7 +42,7 @@ namespace MobileThinClient.Pages
                         context.SelectedDevice = item;
                     }
                 }
-                else if (switch1.IsToggled == false && item.IsConnected == true)
+                else if (deviceSwitch.IsToggled == false && item.IsConnected == true)
                 {
                     context.DisconnectCommand.Execute(item);
                 }
